@@ -1,0 +1,16 @@
+using System;
+
+namespace SoltazoModbusController.Exceptions
+{
+    /// <summary>
+    /// Exception for connection errors. Serial port can't open, can't close.
+    /// </summary>
+    public class ConnectionException : ApplicationException
+    {
+        // Constructor
+
+        public ConnectionException(string message)
+                    : base(message)
+        {}
+    }
+}

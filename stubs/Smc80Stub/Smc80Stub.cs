@@ -15,7 +15,7 @@ namespace Stubs
     /// </summary>
     public class Smc80Stub : IDisposable
     {
-        private const int FrameGap = 20;
+        private const int FrameGap = 5;
 
         private readonly ushort[] _registers = new ushort[0x10000];
         private readonly byte _slaveAddress;
@@ -30,7 +30,6 @@ namespace Stubs
         {
             _slaveAddress = slaveAddress;
             _ports = new VirtualPortPair(portName);
-            _ports.Device.ReadTimeout = FrameGap;
             _thread = new Thread(Serve) { IsBackground = true };
             _thread.Start();
         }
@@ -77,27 +76,24 @@ namespace Stubs
         }
 
         /// <summary>
-        /// Reads bytes; a silence of FrameGap milliseconds ends a request.
+        /// Reads bytes; a request ends when no byte comes for FrameGap milliseconds.
         /// </summary>
         private void Serve()
         {
             var request = new List<byte>();
-            var buffer = new byte[256];
 
             while (_running)
             {
-                try
+                Thread.Sleep(FrameGap);
+                var buffer = new byte[_ports.Device.BytesToRead];
+                if (buffer.Length > 0)
                 {
-                    var read = _ports.Device.Read(buffer, 0, buffer.Length);
-                    request.AddRange(buffer.Take(read));
+                    request.AddRange(buffer.Take(_ports.Device.Read(buffer, 0, buffer.Length)));
                 }
-                catch (TimeoutException)
+                else if (request.Count > 0)
                 {
-                    if (request.Count > 0)
-                    {
-                        Answer(request.ToArray());
-                        request.Clear();
-                    }
+                    Answer(request.ToArray());
+                    request.Clear();
                 }
             }
         }

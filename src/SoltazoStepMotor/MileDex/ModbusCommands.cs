@@ -261,10 +261,10 @@ namespace MileDex
         /// </summary>
         public void SetAcceleration(byte slaveAddress, ushort acceleration)
         {
-            const ushort speedRegister = 0x4003;
+            const ushort accelerationRegister = 0x4003;
             try
             {
-                _modbusDriver.HoldingRegister.WriteUInt16(slaveAddress, speedRegister, acceleration);
+                _modbusDriver.HoldingRegister.WriteUInt16(slaveAddress, accelerationRegister, acceleration);
             }
             catch (Exception ex)
             {
@@ -278,10 +278,10 @@ namespace MileDex
         /// </summary>
         public ushort GetAcceleration(byte slaveAddress)
         {
-            const ushort speedRegister = 0x4003;
+            const ushort accelerationRegister = 0x4003;
             try
             {
-                return _modbusDriver.HoldingRegister.ReadUInt16(slaveAddress, speedRegister);
+                return _modbusDriver.HoldingRegister.ReadUInt16(slaveAddress, accelerationRegister);
             }
             catch (Exception ex)
             {
@@ -295,10 +295,10 @@ namespace MileDex
         /// </summary>
         public void SetDecelerationSteps(byte slaveAddress, ushort steps)
         {
-            const ushort speedRegister = 0x4007;
+            const ushort decelerationStepsRegister = 0x4007;
             try
             {
-                _modbusDriver.HoldingRegister.WriteUInt16(slaveAddress, speedRegister, steps);
+                _modbusDriver.HoldingRegister.WriteUInt16(slaveAddress, decelerationStepsRegister, steps);
             }
             catch (Exception ex)
             {
@@ -312,10 +312,10 @@ namespace MileDex
         /// </summary>
         public ushort GetDecelerationSteps(byte slaveAddress)
         {
-            const ushort speedRegister = 0x4007;
+            const ushort decelerationStepsRegister = 0x4007;
             try
             {
-                return _modbusDriver.HoldingRegister.ReadUInt16(slaveAddress, speedRegister);
+                return _modbusDriver.HoldingRegister.ReadUInt16(slaveAddress, decelerationStepsRegister);
             }
             catch (Exception ex)
             {
@@ -328,10 +328,10 @@ namespace MileDex
         /// </summary>
         public void SetCurrent(byte slaveAddress, ushort current)
         {
-            const ushort speedRegister = 0x4005;
+            const ushort currentValueRegister = 0x4005;
             try
             {
-                _modbusDriver.HoldingRegister.WriteUInt16(slaveAddress, speedRegister, current);
+                _modbusDriver.HoldingRegister.WriteUInt16(slaveAddress, currentValueRegister, current);
             }
             catch (Exception ex)
             {
@@ -344,10 +344,10 @@ namespace MileDex
         /// </summary>
         public ushort GetCurrent(byte slaveAddress)
         {
-            const ushort speedRegister = 0x4005;
+            const ushort currentValueRegister = 0x4005;
             try
             {
-                return _modbusDriver.HoldingRegister.ReadUInt16(slaveAddress, speedRegister);
+                return _modbusDriver.HoldingRegister.ReadUInt16(slaveAddress, currentValueRegister);
             }
             catch (Exception ex)
             {
@@ -456,10 +456,10 @@ namespace MileDex
         /// </summary>
         public void SetSleepCurrent(byte slaveAddress, byte sleepCurrent)
         {
-            const ushort speedRegister = 9;
+            const ushort sleepCurrentRegister = 9;
             try
             {
-                _modbusDriver.HoldingRegister.WriteByte(slaveAddress, speedRegister, sleepCurrent);
+                _modbusDriver.HoldingRegister.WriteByte(slaveAddress, sleepCurrentRegister, sleepCurrent);
             }
             catch (Exception ex)
             {
@@ -472,10 +472,10 @@ namespace MileDex
         /// </summary>
         public byte GetSleepCurrent(byte slaveAddress)
         {
-            const ushort speedRegister = 9;
+            const ushort sleepCurrentRegister = 9;
             try
             {
-                return _modbusDriver.HoldingRegister.ReadByte(slaveAddress, speedRegister);
+                return _modbusDriver.HoldingRegister.ReadByte(slaveAddress, sleepCurrentRegister);
             }
             catch (Exception ex)
             {
@@ -836,11 +836,11 @@ namespace MileDex
         /// </summary>
         public void SetDeviceBaudRate(byte slaveAddress, byte baudRate)
         {
-            const ushort byteRateRegister = 1;
+            const ushort baudRateRegister = 1;
 
             try
             {
-                _modbusDriver.HoldingRegister.WriteByte(slaveAddress, byteRateRegister, baudRate);
+                _modbusDriver.HoldingRegister.WriteByte(slaveAddress, baudRateRegister, baudRate);
             }
             catch (Exception ex)
             {
@@ -853,11 +853,11 @@ namespace MileDex
         /// </summary>
         public byte GetDeviceBaudRate(byte slaveAddress)
         {
-            const ushort byteRateRegister = 1;
+            const ushort baudRateRegister = 1;
 
             try
             {
-                return _modbusDriver.HoldingRegister.ReadByte(slaveAddress, byteRateRegister);
+                return _modbusDriver.HoldingRegister.ReadByte(slaveAddress, baudRateRegister);
             }
             catch (Exception ex)
             {
@@ -870,11 +870,11 @@ namespace MileDex
         /// </summary>
         public void SetOutput(byte slaveAddress, byte output)
         {
-            const ushort outputCommand = 6;
+            const ushort outputRegister = 6;
 
             try
             {
-                _modbusDriver.HoldingRegister.WriteByte(slaveAddress, outputCommand, output);
+                _modbusDriver.HoldingRegister.WriteByte(slaveAddress, outputRegister, output);
             }
             catch (Exception ex)
             {
@@ -887,11 +887,11 @@ namespace MileDex
         /// </summary>
         public byte GetOutput(byte slaveAddress)
         {
-            const ushort outputCommand = 6;
+            const ushort outputRegister = 6;
 
             try
             {
-                return _modbusDriver.HoldingRegister.ReadByte(slaveAddress, outputCommand);
+                return _modbusDriver.HoldingRegister.ReadByte(slaveAddress, outputRegister);
             }
             catch (Exception ex)
             {
@@ -1026,10 +1026,10 @@ namespace MileDex
         /// <returns></returns>
         public uint GetReversInterruptionCounter(byte slaveAddress)
         {
-            const ushort reEnabledRegister = 0x8008;
+            const ushort reversCounterRegister = 0x8008;
             try
             {
-                return _modbusDriver.HoldingRegister.ReadUInt32(slaveAddress, reEnabledRegister);
+                return _modbusDriver.HoldingRegister.ReadUInt32(slaveAddress, reversCounterRegister);
             }
             catch (Exception ex)
             {
@@ -1042,10 +1042,10 @@ namespace MileDex
         /// </summary>
         public void SetNumberOfSteps(byte slaveAddress, uint numberOfSteps)
         {
-            const ushort speedRegister = 0x8000;
+            const ushort stepsNumberRegister = 0x8000;
             try
             {
-                _modbusDriver.HoldingRegister.WriteUInt32(slaveAddress, speedRegister, numberOfSteps);
+                _modbusDriver.HoldingRegister.WriteUInt32(slaveAddress, stepsNumberRegister, numberOfSteps);
             }
             catch (Exception ex)
             {
@@ -1058,10 +1058,10 @@ namespace MileDex
         /// </summary>
         public uint GetNumberOfSteps(byte slaveAddress)
         {
-            const ushort speedRegister = 0x8000;
+            const ushort stepsNumberRegister = 0x8000;
             try
             {
-                return _modbusDriver.HoldingRegister.ReadUInt32(slaveAddress, speedRegister);
+                return _modbusDriver.HoldingRegister.ReadUInt32(slaveAddress, stepsNumberRegister);
             }
             catch (Exception ex)
             {

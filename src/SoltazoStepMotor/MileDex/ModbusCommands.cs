@@ -403,9 +403,7 @@ namespace MileDex
 
             try
             {
-                var value = _modbusDriver.HoldingRegister.ReadByte(slaveAddress, currentRegister);
-
-                return value == enableCode;
+                return _modbusDriver.HoldingRegister.ReadByte(slaveAddress, currentRegister) == enableCode;
             }
             catch (Exception ex)
             {

@@ -7,7 +7,7 @@ using Xunit;
 namespace MileDex.Tests
 {
     /// <summary>
-    /// One stand-in controller, and ModbusCommands connected to it, for all tests of the jobs.
+    /// One stand-in controller, and ModbusCommands connected to it, for all tests of the commands.
     /// </summary>
     public class StubFixture : IDisposable
     {
@@ -39,7 +39,7 @@ namespace MileDex.Tests
     }
 
     /// <summary>
-    /// The library's jobs, through ModbusCommands against the stand-in controller at slave address 1.
+    /// The library's commands, through ModbusCommands against the stand-in controller at slave address 1.
     /// </summary>
     public class CommandsTests : IClassFixture<StubFixture>
     {
